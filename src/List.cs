@@ -1,0 +1,44 @@
+using System.CommandLine;
+using System.CommandLine.Invocation;
+using KubeOps.Commons.Interface.Logging;
+using KubeOps.Commons.Logging;
+using KubeOps.Kosi.KosiLib;
+
+namespace KubeOps.Kosi.Cmd;
+
+/// <summary>
+/// Builds the "list" command, which prints the packages held in storage.
+/// </summary>
+public class List(Config config, string kubeopsroot)
+{
+    private Config _config { get; } = config;
+    private string _kubeopsroot { get; } = kubeopsroot;
+    public readonly string logChannel = "kosi";
+
+    public Command Lister()
+    {
+        var Log = LoggingManager.Instance;
+        Command cmd = new Command("list", "Lists packages from storage");
+        KosiLib.KosiLib kosiLib = Application.CreateKosiLib(_config);
+
+        #region kosi list
+
+        // The pub argument is never read. Errors are logged but not rethrown, so the command's
+        // exit code does not show a failure.
+        cmd.Handler = CommandHandler.Create((bool pub) =>
+        {
+            try
+            {
+                kosiLib.List();
+            }
+            catch (Exception e)
+            {
+                Log.Error(logChannel, "Error while executing kosi list: " + e.Message);
+            }
+        });
+
+        #endregion
+
+        return cmd;
+    }
+}

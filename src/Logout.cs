@@ -1,0 +1,43 @@
+using System.CommandLine;
+using System.CommandLine.Invocation;
+using KubeOps.Commons.Interface.Logging;
+using KubeOps.Commons.Logging;
+using KubeOps.Kosi.KosiLib;
+
+namespace KubeOps.Kosi.Cmd;
+
+/// <summary>
+/// Builds the "logout" command. It logs the "logout" element of the library result.
+/// </summary>
+public class Logout(string kubeopsroot, Config config)
+{
+    private Config _config { get; } = config;
+    public string _kubeopsroot { get; } = kubeopsroot;
+    public readonly string logChannel = "kosi";
+
+    public Command LogoutHandler()
+    {
+        var command = new Command("logout", "Logout")
+        {
+            Handler = CommandHandler.Create(() =>
+            {
+                var Log = LoggingManager.Instance;
+
+                // Failures are logged and not rethrown, so the command returns without a failure
+                // exit code.
+                try
+                {
+                    var kosiLib = Application.CreateKosiLib(_config);
+                    var logoutResult = kosiLib.Logout();
+                    Log.Info(logChannel, (string)logoutResult.GetElement("logout"));
+                }
+                catch (Exception error)
+                {
+                    Log.Error(logChannel, error.Message);
+                }
+            })
+        };
+
+        return command;
+    }
+}

@@ -1,0 +1,139 @@
+using System.CommandLine;
+using System.CommandLine.Invocation;
+using KubeOps.Commons.Fio;
+using KubeOps.Commons.Interface.Fio;
+using KubeOps.Commons.Interface.Logging;
+using KubeOps.Commons.Logging;
+using KubeOps.Kosi.KosiLib;
+
+namespace KubeOps.Kosi.Cmd;
+
+/// <summary>
+/// Builds "manage add user", which grants a user an action on a hub until a Unix-seconds expiry.
+/// </summary>
+public class ManageAddUser(string kubeopsroot, Config config)
+{
+    private Config _config { get; } = config;
+    public string _kubeopsroot { get; } = kubeopsroot;
+    public readonly string logChannel = "kosi";
+    public string[] validActions = new string[] { "view", "read", "write", "owner" };
+
+    public Command Handler()
+    {
+        var Log = LoggingManager.Instance;
+        Command cmd = new("user", "Add user permissions");
+        // Username is optional here, so it can reach the library as null.
+        cmd.Add(new Option<string>(new[] { "--username", "-u" }, "username")
+        {
+            Name = "username",
+            Argument = new Argument<string>(),
+            AllowMultipleArgumentsPerToken = false,
+            IsRequired = false
+        });
+        cmd.Add(new Option<string>(new[] { "--action", "-a" }, "action one of view, read, write, owner")
+        {
+            Name = "action",
+            Argument = new Argument<string>(),
+            AllowMultipleArgumentsPerToken = false,
+            IsRequired = true
+        });
+        cmd.Add(new Option<string>("--hub", "hub")
+        {
+            Name = "hub",
+            Argument = new Argument<string>(),
+            AllowMultipleArgumentsPerToken = false,
+            IsRequired = false
+        });
+        cmd.Add(new Option<string>(new[] { "--duration", "-d" }, "duration (format e.g. 10d, 1y, 86400s)")
+        {
+            Name = "duration",
+            Argument = new Argument<string>(),
+            AllowMultipleArgumentsPerToken = false,
+            IsRequired = false
+        });
+
+        cmd.Handler = CommandHandler.Create<string, string, string, string>(
+            (username, action, hub, duration) =>
+            {
+                long expiry;
+                expiry = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+                // Action is marked required, yet an empty value still falls back to "view".
+                if (string.IsNullOrEmpty(action))
+                {
+                    action = "view";
+                    Log.Debug1(logChannel, "Set default action to view");
+                }
+
+                // This is a substring test, so any action that contains a valid name, such as
+                // "owners", is accepted.
+                if (!validActions.Any(action.Contains))
+                {
+                    Log.Error(logChannel,
+                        $"Invalid action {action}, must be one of {string.Join(" ", validActions)}");
+                    return -1;
+                }
+
+                // With no duration the expiry is a fixed far-future Unix-seconds value, which
+                // stands for access without a time limit.
+                if (string.IsNullOrEmpty(duration))
+                {
+                    expiry = 99999999999;
+                }
+                else
+                {
+
+                    // Unit is the last character and the count is the rest. For example, "2y" adds
+                    // 2*31536000 = 63072000 seconds to now. A non-numeric count throws outside the
+                    // try block.
+                    var dur = duration[^1..];
+                    var durex = long.Parse(duration[..^1]);
+                    switch (dur)
+                    {
+                        case "d":
+                            durex = durex * 24 * 3600;
+                            break;
+                        case "y":
+                            durex = durex * 365 * 24 * 3600;
+                            break;
+                        case "s":
+                            break;
+
+                        // An unknown unit is only logged. The count is then taken as seconds and
+                        // the grant goes ahead.
+                        default:
+                            Log.Error(logChannel,
+                                $"Invalid unit {dur} for duration, must be one of d=day y=year s=seconds");
+                            break;
+                    }
+
+                    expiry = expiry + durex;
+                }
+
+                Log.Debug1(logChannel,
+                    $"Call manage add user {username} action {action} hub {hub} duration {duration} expiry {expiry}");
+                ITree resultTree = new Tree();
+                try
+                {
+                    resultTree = Application.CreateKosiLib(_config).ManageAddUser(username, action, hub, expiry);
+                }
+                catch (Exception e)
+                {
+                    Log.Error(logChannel, e.Message);
+                    return -1;
+                }
+
+                // Success requires a true "success" element in the library result. Anything else
+                // returns -1.
+                if (resultTree.GetElement("success"))
+                {
+                    Log.Info(logChannel, $"success manage add user {username} action {action} hub {hub} duration {duration} expiry {expiry}");
+                    return 0;
+                }
+
+                Log.Error(logChannel, $"failed manage add user {username} action {action} hub {hub} duration {duration} expiry {expiry}");
+                return -1;
+            });
+
+        return cmd;
+    }
+}
