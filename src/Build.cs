@@ -38,7 +38,7 @@ public class Build
         build.Add(localPackageOption);
 
         var registryOption = new Option<string>(
-            aliases: new[] { "--registy", "-r" },
+            aliases: new[] { "--registry", "-r" },
             description: "push images to registry on build")
         {
             Name = "registry",

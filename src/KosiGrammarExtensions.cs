@@ -137,7 +137,7 @@ public static class KosiGrammarExtensions
     /// <param name="addIncludes">Bool add includes to yaml string</param>
     /// <param name="debug">write result to stdout</param>
     /// <returns>yaml string</returns>
-    public static string ToYamlString(ParseTreeNode node, int level, bool addIncludes, bool debug = false)
+    public static string ToYamlString(this ParseTreeNode node, int level, bool addIncludes, bool debug = false)
     {
         var buffer = new StringBuilder();
         // Irony renders a non-terminal node by its term name, which is what the cases below match

@@ -33,8 +33,7 @@ public class ManageAddUserToGroup(string kubeopsroot, Config config)
             AllowMultipleArgumentsPerToken = false,
             IsRequired = true
         });
-        // The short alias here is "d" and has no dash.
-        cmd.Add(new Option<string>(new[] { "--duration", "d" }, "duration (format e.g. 10d, 1y, 86400s)")
+        cmd.Add(new Option<string>(new[] { "--duration", "-d" }, "duration (format e.g. 10d, 1y, 86400s)")
         {
             Name = "duration",
             Argument = new Argument<string>(),

@@ -28,7 +28,7 @@ public class ManageCreateGroup
     {
         ILogging Log = LoggingManager.Instance;
 
-        return new Command("group", "Create group on hub")
+        var command = new Command("group", "Create group on hub")
         {
             new Option<string>(new[] { "--groupname", "-g" }, "groupname")
             {
@@ -37,8 +37,9 @@ public class ManageCreateGroup
             new Option<string>("--hub", "hub")
             {
                 IsRequired = false
-            },
-            Handler = CommandHandler.Create<string, string>((groupname, hub) =>
+            }
+        };
+        command.Handler = CommandHandler.Create<string, string>((groupname, hub) =>
             {
                 Log.Debug1(logChannel, "Call manage create group " + groupname + " hub " + hub);
 
@@ -69,7 +70,7 @@ public class ManageCreateGroup
 
                 Log.Debug3(logChannel, "failed manage create group " + groupname + " hub " + hub);
                 return -1;
-            })
-        };
+            });
+        return command;
     }
 }

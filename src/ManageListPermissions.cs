@@ -28,13 +28,14 @@ public class ManageListPermissions
     {
         ILogging Log = LoggingManager.Instance;
 
-        return new Command("permissions", "List permissions on hub")
+        var command = new Command("permissions", "List permissions on hub")
         {
             new Option<string>("--hub", "hub")
             {
                 IsRequired = false
-            },
-            Handler = CommandHandler.Create<string>((hub) =>
+            }
+        };
+        command.Handler = CommandHandler.Create<string>((hub) =>
             {
                 Log.Debug1(logChannel, "Call manage list permissions hub " + hub);
 
@@ -120,7 +121,7 @@ public class ManageListPermissions
 
                 Log.Error(logChannel, "failed manage list permissions hub " + hub);
                 return -1;
-            })
-        };
+            });
+        return command;
     }
 }

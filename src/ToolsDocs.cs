@@ -96,14 +96,14 @@ public class ToolsDocs
                 if (localPackageShow)
                 {
                     archapi.Extract(localPackage, tempPath);
-                    archapi.Extract("docs.tgz", tempPath);
+                    archapi.Extract(tempPath + "docs.tgz", tempPath);
                 }
                 else
                 {
                     string docsPackage = "package.tgz";
                     Application.CreateKosiLib(_config).Pull(packagename, docsPackage, null, null, hub);
                     archapi.Extract(docsPackage, tempPath);
-                    archapi.Extract("docs.tgz", tempPath);
+                    archapi.Extract(tempPath + "docs.tgz", tempPath);
                 }
                 var output = Helper.RunCommand($"glow {tempPath}/docs/README.md", true, true);
                 var exitcode = output.Item1;
