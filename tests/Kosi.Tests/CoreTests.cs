@@ -96,7 +96,7 @@ public class CoreTests
 
         var hash = Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(kosi["package.tgz"]))).ToLower();
         Assert.Equal(0, kosi.Run("check", "-p", "package.tgz", hash).Code);
-        Assert.NotEqual(0, kosi.Run("check", "-p", "package.tgz", "0" + hash[1..]).Code);
+        Assert.NotEqual(0, kosi.Run("check", "-p", "package.tgz", (hash[0] == '0' ? "1" : "0") + hash[1..]).Code);
     }
 
     [Fact]
