@@ -65,7 +65,7 @@ public partial class KosiLib
             return packageTree;
         });
         string name = tree.GetElement("name")?.ToString(), version = tree.GetElement("version")?.ToString();
-        HubCall(HttpMethod.Put, $"{PackagePath(hub, name + ":" + version)}?description={Uri.EscapeDataString((string)tree.GetElement("description") ?? "")}",
+        HubCall(HttpMethod.Put, $"{PackagePath(hub, name + ":" + version)}?description={Uri.EscapeDataString(tree.GetElement("description")?.ToString() ?? "")}",
             new ByteArrayContent(File.ReadAllBytes(package)));
         Log.Info(LogChannel, $"Pushed {name}:{version} to hub {hub}.");
     }
