@@ -102,7 +102,7 @@ public partial class KosiLib
     /// </summary>
     public ITree Lint(string yamlPath)
     {
-        var problems = LintProblems(yamlPath);
+        var problems = LintProblems(ReadYaml(yamlPath), Path.GetDirectoryName(Path.GetFullPath(yamlPath)));
         return new Tree(problems.Count == 0 ? new List<object> { "successful" } : problems.Cast<object>().ToList());
     }
 
@@ -114,10 +114,10 @@ public partial class KosiLib
     {
         try
         {
-            var problems = LintProblems(yamlFile);
+            var tree = ReadYaml(yamlFile);
+            var problems = LintProblems(tree, folder);
             if (problems.Count > 0)
                 return Error(string.Join(Environment.NewLine, problems));
-            var tree = ReadYaml(yamlFile);
             return InWorkspace(workspace =>
             {
                 var stage = Directory.CreateDirectory(Path.Combine(workspace, "package")).FullName;
@@ -141,10 +141,9 @@ public partial class KosiLib
         }
     }
 
-    private static List<string> LintProblems(string yamlPath)
+    /// <summary>The problems of a package.yaml whose files are relative to folder.</summary>
+    private static List<string> LintProblems(ITree tree, string folder)
     {
-        var tree = ReadYaml(yamlPath);
-        var folder = Path.GetDirectoryName(Path.GetFullPath(yamlPath));
         var problems = new[] { "apiversion", "name", "version" }
             .Where(key => tree.GetElement(key) == null)
             .Select(key => $"{key} is missing.")
