@@ -118,8 +118,7 @@ public class KosiGrammar : Grammar
         PARAMETER_LIST.Rule = MakePlusRule(PARAMETER_LIST, PARAMETER_DEFINITION);
 
         var PARAMETER = new NonTerminal("PARAMETER");
-        // Empty parentheses are allowed, but then there is no PARAMETER_LIST child, and the
-        // conversion code reads that child by position.
+        // Empty parentheses are allowed; then there is no PARAMETER_LIST child.
         PARAMETER.Rule = PARENTHESOPEN + (PARAMETER_LIST | Empty) + PARENTHESCLOSE;
 
         var TASK = new NonTerminal("TASK");

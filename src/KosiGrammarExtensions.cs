@@ -95,7 +95,8 @@ public static class KosiGrammarExtensions
         Parser? parser = new Parser(new LanguageData(grammar));
         ParseTree? tree = parser.Parse(sourceCode);
 
-        foreach (ParseTreeNode? node in tree.Root.ChildNodes)
+        // A source that does not parse has no root, and so no such node.
+        foreach (ParseTreeNode? node in tree.Root?.ChildNodes ?? new ParseTreeNodeList())
         {
             // Matches only direct children of the root that wrap exactly one node with the given
             // term name.
@@ -327,9 +328,9 @@ public static class KosiGrammarExtensions
         var taskName = node.ChildNodes[0].ChildNodes[0].Token.ValueString;
         yamlString += Indent(level + 2) + "- " + taskName + ":" + Environment.NewLine;
 
-        // This reads the PARAMETER_LIST inside the parentheses, so a task written with empty
-        // parentheses has no such child at this position.
-        foreach (ParseTreeNode? param in node.ChildNodes[1].ChildNodes[1].ChildNodes[0].ChildNodes)
+        // This reads the PARAMETER_LIST inside the parentheses; a task written with empty
+        // parentheses has none, and its task is written without parameters.
+        foreach (ParseTreeNode? param in node.ChildNodes[1].ChildNodes[1].ChildNodes.SelectMany(list => list.ChildNodes))
         {
             string paramName = param.ChildNodes[0].Token.ValueString;
             string paramValue = param.ChildNodes[2].ChildNodes[0].Token.ValueString;
@@ -354,10 +355,15 @@ public static class KosiGrammarExtensions
         var taskName = node.ChildNodes[0].ChildNodes[0].Token.ValueString;
         yamlString += Indent(level + 2) + "- " + taskName + ":" + Environment.NewLine;
 
-        foreach (ParseTreeNode? param in node.ChildNodes[1].ChildNodes[1].ChildNodes[0].ChildNodes)
+        foreach (ParseTreeNode? param in node.ChildNodes[1].ChildNodes[1].ChildNodes.SelectMany(list => list.ChildNodes))
         {
             string paramName = param.ChildNodes[0].Token.ValueString;
             string paramValue = param.ChildNodes[2].ChildNodes[0].Token.ValueString;
+            if (ContainSpecialCharacter(paramValue))
+            {
+                paramValue = "\"" + paramValue + "\"";
+            }
+
             yamlString += Indent(level + 4) + paramName + ": " + paramValue +
                           Environment.NewLine;
         }

@@ -143,6 +143,9 @@ public class CoreTests
               cmd(command = "echo outer") {
                 cmd(command = "echo inner");
               }
+              cmd() {
+                cmd();
+              }
             }
             """);
         kosi.Write("app.yaml", "kind: ConfigMap\n");
@@ -155,6 +158,7 @@ public class CoreTests
         Assert.Equal("registry.local", package.GetElement("includes.containers.web.registry"));
         Assert.Equal("-f app.yaml", package.GetElement("installation.tasks.0.kubectl.flags"));
         Assert.Equal("echo inner", package.GetElement("installation.tasks.1.cmd.tasks.0.cmd.command"));
+        Assert.Single(package.GetSubTreeList("installation.tasks.2.cmd.tasks"));
         Assert.Contains("app.yaml", TgzEntries(kosi["package.tgz"]));
 
         kosi.Write("package.kosi", "name = \"x\";\n");
