@@ -63,9 +63,8 @@ public class ManageAddGroup(string kubeopsroot, Config config)
                     Log.Debug1(logChannel, "Set default action to view");
                 }
 
-                // This tests whether the given action contains any valid name as a substring, so
-                // "viewer" or "readwrite" also pass.
-                if (!validActions.Any(action.Contains))
+                // The action must be one of the listed words.
+                if (!validActions.Contains(action))
                 {
                     Log.Error(logChannel,
                         $"Invalid action {action}, must be one of {string.Join(" ", validActions)}");
@@ -81,10 +80,15 @@ public class ManageAddGroup(string kubeopsroot, Config config)
                 else
                 {
                     // The last character is the unit and the rest is the count. For example, "10d"
-                    // gives 10*24*3600 = 864000 seconds added to now. long.Parse throws on a
-                    // non-numeric count such as "d", and that throw is not caught here.
+                    // gives 10*24*3600 = 864000 seconds added to now. A non-numeric count such as
+                    // "d" or an unknown unit ends the command with -1.
                     var dur = duration[^1..];
-                    var durex = long.Parse(duration[..^1]);
+                    if (!long.TryParse(duration[..^1], out var durex))
+                    {
+                        Log.Error(logChannel, $"Invalid count {duration[..^1]} for duration, must be a number");
+                        return -1;
+                    }
+
                     switch (dur)
                     {
                         case "d":
@@ -97,12 +101,10 @@ public class ManageAddGroup(string kubeopsroot, Config config)
                         case "s":
                             break;
 
-                        // An unknown unit is logged but not rejected. The count is then added as
-                        // plain seconds.
                         default:
                             Log.Error(logChannel,
                                 $"Invalid unit {dur} for duration, must be one of d=day y=year s=seconds");
-                            break;
+                            return -1;
                     }
 
                     expiry = expiry + durex;

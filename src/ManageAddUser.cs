@@ -64,9 +64,8 @@ public class ManageAddUser(string kubeopsroot, Config config)
                     Log.Debug1(logChannel, "Set default action to view");
                 }
 
-                // This is a substring test, so any action that contains a valid name, such as
-                // "owners", is accepted.
-                if (!validActions.Any(action.Contains))
+                // The action must be one of the listed words.
+                if (!validActions.Contains(action))
                 {
                     Log.Error(logChannel,
                         $"Invalid action {action}, must be one of {string.Join(" ", validActions)}");
@@ -83,10 +82,15 @@ public class ManageAddUser(string kubeopsroot, Config config)
                 {
 
                     // Unit is the last character and the count is the rest. For example, "2y" adds
-                    // 2*31536000 = 63072000 seconds to now. A non-numeric count throws outside the
-                    // try block.
+                    // 2*31536000 = 63072000 seconds to now. A non-numeric count or an unknown unit
+                    // ends the command with -1.
                     var dur = duration[^1..];
-                    var durex = long.Parse(duration[..^1]);
+                    if (!long.TryParse(duration[..^1], out var durex))
+                    {
+                        Log.Error(logChannel, $"Invalid count {duration[..^1]} for duration, must be a number");
+                        return -1;
+                    }
+
                     switch (dur)
                     {
                         case "d":
@@ -98,12 +102,10 @@ public class ManageAddUser(string kubeopsroot, Config config)
                         case "s":
                             break;
 
-                        // An unknown unit is only logged. The count is then taken as seconds and
-                        // the grant goes ahead.
                         default:
                             Log.Error(logChannel,
                                 $"Invalid unit {dur} for duration, must be one of d=day y=year s=seconds");
-                            break;
+                            return -1;
                     }
 
                     expiry = expiry + durex;

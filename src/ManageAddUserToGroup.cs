@@ -62,11 +62,15 @@ public class ManageAddUserToGroup(string kubeopsroot, Config config)
                 }
                 else
                 {
-                    // The last character is the unit, for example "86400s" gives 86400 seconds. An
-                    // unknown unit is logged and the count is used as seconds, and a non-numeric
-                    // count throws.
+                    // The last character is the unit, for example "86400s" gives 86400 seconds. A
+                    // non-numeric count or an unknown unit ends the command with -1.
                     var dur = duration[^1..];
-                    var durex = long.Parse(duration[..^1]);
+                    if (!long.TryParse(duration[..^1], out var durex))
+                    {
+                        Log.Error(logChannel, $"Invalid count {duration[..^1]} for duration, must be a number");
+                        return -1;
+                    }
+
                     switch (dur)
                     {
                         case "d":
@@ -81,7 +85,7 @@ public class ManageAddUserToGroup(string kubeopsroot, Config config)
                         default:
                             Log.Error(logChannel,
                                 $"Invalid unit {dur} for duration, must be one of d=day y=year s=seconds");
-                            break;
+                            return -1;
                     }
 
                     expiry = expiry + durex;

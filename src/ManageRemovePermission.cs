@@ -78,9 +78,8 @@ public class ManageRemovePermission
                     return 1;
                 }
 
-                // An action is accepted when it contains one of the listed words as a substring;
-                // for example, "readonly" passes through "read".
-                if (!validActions.Any(action.Contains))
+                // The action must be one of the listed words.
+                if (!validActions.Contains(action))
                 {
                     Log.Error(logChannel,
                         "Invalid action " + action + ", must be one of " + string.Join(" ", validActions),

@@ -35,7 +35,6 @@ public sealed class ManageTests : IDisposable
     [InlineData("1y", 31536000)]
     [InlineData("86400s", 86400)]
     [InlineData("", 0)]
-    [InlineData("5x", 5)]
     public void AddUserTurnsTheDurationIntoAnExpiry(string duration, long seconds)
     {
         var args = new List<string> { "manage", "add", "user", "-u", "bob", "-a", "read", "--hub", "alice" };
@@ -49,7 +48,21 @@ public sealed class ManageTests : IDisposable
             Assert.Equal(99999999999, expiry);
         else
             Assert.InRange(expiry - now, seconds, seconds + 60);
-        Assert.Equal(duration == "5x", output.Contains("Invalid unit x for duration"));
+    }
+
+    [Theory]
+    [InlineData("user", "-u", "bob", "-a", "read")]
+    [InlineData("group", "-g", "devs", "-a", "read")]
+    [InlineData("user-to-group", "-u", "bob", "-g", "devs")]
+    public void AddRefusesADurationWithoutACountOrAKnownUnit(params string[] grant)
+    {
+        Assert.Equal(0, _alice.Run("manage", "create", "group", "-g", "devs", "--hub", "alice").Code);
+        foreach (var (duration, message) in new[] { ("5x", "Invalid unit x"), ("10", "Invalid unit 0"), ("d", "Invalid count") })
+        {
+            var (code, output) = _alice.Run(new[] { "manage", "add" }.Concat(grant).Concat(new[] { "-d", duration, "--hub", "alice" }).ToArray());
+            Assert.Equal(255, code);
+            Assert.Contains(message, output);
+        }
     }
 
     [Fact]
