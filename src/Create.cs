@@ -34,10 +34,12 @@ namespace KubeOps.Kosi.Cmd
                             // Files are written into the current working folder, not the kubeops
                             // root.
                             _kosiLib.Create(Directory.GetCurrentDirectory());
+                            return 0;
                         }
                         catch (Exception ex)
                         {
                             Log.Error(logChannel, ex.Message);
+                            return 1;
                         }
                     }
                 )

@@ -60,7 +60,8 @@ public class Lint(Config config, string kubeopsroot)
                     }
                     catch
                     {
-                        Log.Debug1(logChannel, "Unable to read lint result");
+                        Log.Error(logChannel, "Unable to read lint result");
+                        return -1;
                     }
                 }
                 else if (File.Exists(kosiPath))

@@ -23,17 +23,18 @@ public class List(Config config, string kubeopsroot)
 
         #region kosi list
 
-        // The pub argument is never read. Errors are logged but not rethrown, so the command's
-        // exit code does not show a failure.
+        // The pub argument is never read. Errors are logged and end the command with 1.
         cmd.Handler = CommandHandler.Create((bool pub) =>
         {
             try
             {
                 kosiLib.List();
+                return 0;
             }
             catch (Exception e)
             {
                 Log.Error(logChannel, "Error while executing kosi list: " + e.Message);
+                return 1;
             }
         });
 

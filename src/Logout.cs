@@ -23,17 +23,18 @@ public class Logout(string kubeopsroot, Config config)
             {
                 var Log = LoggingManager.Instance;
 
-                // Failures are logged and not rethrown, so the command returns without a failure
-                // exit code.
+                // Failures are logged and end the command with 1.
                 try
                 {
                     var kosiLib = Application.CreateKosiLib(_config);
                     var logoutResult = kosiLib.Logout();
                     Log.Info(logChannel, (string)logoutResult.GetElement("logout"));
+                    return 0;
                 }
                 catch (Exception error)
                 {
                     Log.Error(logChannel, error.Message);
+                    return 1;
                 }
             })
         };

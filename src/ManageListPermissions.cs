@@ -59,8 +59,8 @@ public class ManageListPermissions
 
                     if (permList.Any())
                     {
-                        // calculate padding
-                        var permHeaderPad = new int[] { 0, 6, 0, 10 };
+                        // calculate padding: each column is at least as wide as its header word
+                        var permHeaderPad = new int[] { 6, 6, 6, 10 };
                         foreach (var permission in permList)
                         {
                             // The cast assumes every permission carries string values; a null here

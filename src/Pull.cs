@@ -114,7 +114,7 @@ public class Pull
                 Log.Error(logChannel, e.Message, false);
             }
 
-            return 0;
+            return 1;
         });
 
         return pullcommand;

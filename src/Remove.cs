@@ -49,11 +49,11 @@ public class Remove
             }
             catch (Exception e)
             {
-                // An exception is only logged; the handler has no return value to report it.
                 Log.Error(logChannel, e.Message, false);
+                return 1;
             }
 
-            return;
+            return 0;
         });
 
         return command;

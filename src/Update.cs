@@ -103,7 +103,7 @@ public class Update
                     Console.WriteLine("  namespacename, --namespace      Set kubernetes namespace for installation");
                     Console.WriteLine("  -?, -h, --help                  Show help and usage information");
                     Console.WriteLine("");
-                    return;
+                    return 1;
                 }
                 List<FileStream> _fileStreamList = new List<FileStream>();
 
@@ -132,7 +132,7 @@ public class Update
                         if (!File.Exists(fileName))
                         {
                             Log.Error(logChannel, "encrypted yaml file " + fileName + " doesn't exist", false);
-                            return;
+                            return 1;
                         }
                         else
                         {
@@ -208,10 +208,12 @@ public class Update
                     namespacename);
 
                 Log.Info(logChannel, (string)installTree.GetElement("update"), false);
+                return 0;
             }
             catch (Exception ex)
             {
                 Log.Error(logChannel, ex.Message, false);
+                return 1;
             }
         });
         return command;

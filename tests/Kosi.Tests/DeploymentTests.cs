@@ -32,10 +32,13 @@ public sealed class DeploymentTests : IDisposable
 
         File.WriteAllText(_kosi["package.yaml"], File.ReadAllText(_kosi["package.yaml"]).Replace("version: 0.1.0", "version: 0.2.0"));
         _kosi.Run("build");
-        output = _kosi.Run("update", "-p", "package.tgz", "--dname", "demo").Out;
+        (code, output) = _kosi.Run("update", "-p", "package.tgz", "--dname", "demo");
+        Assert.Equal(0, code);
         Assert.Contains("Run update task 0 (kubectl)", output);
         Assert.Matches(@"demo +│ demo +│ 0\.2\.0 +│ web", _kosi.Run("list").Out);
-        Assert.Contains("Deployment other not found.", _kosi.Run("update", "-p", "package.tgz", "--dname", "other").Out);
+        (code, output) = _kosi.Run("update", "-p", "package.tgz", "--dname", "other");
+        Assert.Equal(1, code);
+        Assert.Contains("Deployment other not found.", output);
 
         (code, output) = _kosi.Run("delete", "--dname", "demo");
         Assert.Equal(0, code);
