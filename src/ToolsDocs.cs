@@ -100,7 +100,7 @@ public class ToolsDocs
                 }
                 else
                 {
-                    string docsPackage = "package.tgz";
+                    string docsPackage = Path.Combine(tempPath, "package.tgz");
                     Application.CreateKosiLib(_config).Pull(packagename, docsPackage, null, null, hub);
                     archapi.Extract(docsPackage, tempPath);
                     archapi.Extract(tempPath + "docs.tgz", tempPath);

@@ -88,11 +88,12 @@ public sealed class HubTests : IDisposable
         Assert.Equal(0, KubeOps.Commons.Helper.Helper.RunCommand($"tar czf {_alice["d.tgz"]} -C {_alice["d"]} docs", false, true).Item1);
         _alice.BuildPackage("web", "1.0.0", "    - cmd:\n        command: true\n", "docs: d.tgz\n");
         _alice.Run("push", "--hub", "alice");
-        File.Delete(_alice["package.tgz"]);
+        _alice.Write("package.tgz", "kept");
 
         var (code, output) = _alice.Run("tools", "docs", "--hub", "alice", "web:1.0.0");
         Assert.Equal(0, code);
         Assert.Contains("# From the hub", output);
+        Assert.Equal("kept", File.ReadAllText(_alice["package.tgz"]));
         Assert.Contains("No images found", _alice.Run("tools", "sbom", "--hub", "alice", "web:1.0.0").Out);
     }
 
